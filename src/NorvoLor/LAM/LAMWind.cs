@@ -1,0 +1,20 @@
+using UnityEngine;
+
+namespace NorvoLor.LAM
+{
+    [ExecuteInEditMode]
+    public class LAMWind : MonoBehaviour
+    {
+        public float WindStrength = 1;
+        public float WaveStrength = 1;
+        public float WaveFrequency = .5f;
+
+        void Update()
+        {
+            // Wind points along this object's forward axis, scaled by strength.
+            Shader.SetGlobalVector("_WindStrength", transform.forward * WindStrength);
+            Shader.SetGlobalFloat("_WindFlutterStrength", WaveStrength);
+            Shader.SetGlobalFloat("_WindFlutterSpeed", WaveFrequency);
+        }
+    }
+}
