@@ -156,6 +156,14 @@ public class GameController : MonoBehaviour
 
     }
 
+    /// <summary>
+    /// Invoked once the level is complete: the countdown stops.
+    /// </summary>
+    void EndLevel()
+    {
+        timestart = false;
+    }
+
    /// <summary>
    /// This can be called by the Skip button and by the 9.8 second invoke. The skip flag makes only
    /// the first call swap the intro for the level.
