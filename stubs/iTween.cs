@@ -84,7 +84,7 @@ public class iTween : MonoBehaviour
             var from = m_From;
             m_From = m_To;
             m_To = from;
-            m_Elapsed = 0f;
+            m_Elapsed -= m_Duration;
         }
         else
             Destroy(this);
