@@ -20,14 +20,6 @@ namespace UnityEngine
 
     public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
 
-    public class Renderer : Component
-    {
-        public bool enabled { get; set; } = true;
-        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-    }
-
-    public class MeshRenderer : Renderer { }
-
     /// <summary>Records what was drawn this frame so the host can read it.</summary>
     public static class Gizmos
     {

@@ -59,7 +59,7 @@ namespace UnityEngine
                 build();
         }
 
-        /// <summary>Destroys every object and forgets time, prefs, invokes and log handlers: a fresh player.</summary>
+        /// <summary>Destroys every object and forgets time, prefs, invokes, log handlers, shader globals, quality level and GUI input: a fresh player.</summary>
         public static void Reset()
         {
             ClearScene();
@@ -69,6 +69,10 @@ namespace UnityEngine
             Time.Reset();
             PlayerPrefs.DeleteAll();
             Application.Reset();
+            Shader.Reset();
+            QualitySettings.Reset();
+            GUILayout.BeginPass();
+            GUILayout.EndPass();
         }
 
         static void ClearScene()
@@ -109,9 +113,11 @@ namespace UnityEngine
 
             RunInvokes();
             RunCoroutines();
+            GUILayout.BeginPass();
             foreach (var b in Behaviours())
                 if (b.isActiveAndEnabled)
                     b.SendLifecycle("OnGUI");
+            GUILayout.EndPass();
             Gizmos.Clear();
             foreach (var b in Behaviours())
                 if (b.isActiveAndEnabled)

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's math types (Unity can't be had here): the members the scripts call,
 // computed as Unity computes them.
 using System;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -359,6 +360,59 @@ namespace UnityEngine
         {
             return new Color32((byte)Mathf.RoundToInt(Mathf.Clamp01(c.r) * 255f), (byte)Mathf.RoundToInt(Mathf.Clamp01(c.g) * 255f),
                 (byte)Mathf.RoundToInt(Mathf.Clamp01(c.b) * 255f), (byte)Mathf.RoundToInt(Mathf.Clamp01(c.a) * 255f));
+        }
+    }
+
+    public struct GradientColorKey
+    {
+        public Color color;
+        public float time;
+
+        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+    }
+
+    public struct GradientAlphaKey
+    {
+        public float alpha;
+        public float time;
+
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+    }
+
+    /// <summary>Colour and alpha keys blended linearly (Unity's default mode); a new gradient is opaque white.</summary>
+    public class Gradient
+    {
+        GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+
+        public GradientColorKey[] colorKeys
+        {
+            get { return (GradientColorKey[])m_ColorKeys.Clone(); }
+            set { m_ColorKeys = value.OrderBy(k => k.time).ToArray(); }
+        }
+
+        public GradientAlphaKey[] alphaKeys
+        {
+            get { return (GradientAlphaKey[])m_AlphaKeys.Clone(); }
+            set { m_AlphaKeys = value.OrderBy(k => k.time).ToArray(); }
+        }
+
+        public Color Evaluate(float time)
+        {
+            var c = Blend(m_ColorKeys.Select(k => (k.time, k.color)).ToArray(), time, Color.Lerp);
+            c.a = Blend(m_AlphaKeys.Select(k => (k.time, k.alpha)).ToArray(), time, Mathf.Lerp);
+            return c;
+        }
+
+        /// <summary>Linear between the keys around t; the first and last keys hold beyond them.</summary>
+        static T Blend<T>((float Time, T Value)[] keys, float t, Func<T, T, float, T> lerp)
+        {
+            int i = 0;
+            while (i < keys.Length && keys[i].Time < t)
+                i++;
+            if (i == 0 || i == keys.Length)
+                return keys[Math.Min(i, keys.Length - 1)].Value;
+            return lerp(keys[i - 1].Value, keys[i].Value, Mathf.InverseLerp(keys[i - 1].Time, keys[i].Time, t));
         }
     }
 

@@ -28,10 +28,17 @@ namespace UnityEngine
         internal bool m_Destroyed;
         string m_Name;
 
+        /// <summary>A component's name is its GameObject's, as in Unity.</summary>
         public string name
         {
-            get { return m_Name ?? ""; }
-            set { m_Name = value; }
+            get { return this is Component c && c.gameObject != null ? c.gameObject.name : m_Name ?? ""; }
+            set
+            {
+                if (this is Component c && c.gameObject != null)
+                    c.gameObject.name = value;
+                else
+                    m_Name = value;
+            }
         }
 
         public HideFlags hideFlags { get; set; }
