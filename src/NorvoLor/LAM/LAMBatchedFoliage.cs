@@ -5,7 +5,7 @@ using UnityEngine;
 using Math = System.Math;
 using System.Linq;
 using NorvoLor.LAM;
-using static NorvoLor.LAM.Constants;
+using NorvoLor.LAM.Constants;
 using UnityEngine.Serialization;
 
 namespace NorvoLor.LAM
