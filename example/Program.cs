@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -40,5 +41,22 @@ public static class Program
         GameController.comptri = true;
         Engine.Run(0.5f);
         Show(gc, "level complete, reward: " + gc.Cashtext[0].text + ", coins: " + gc.Cashtext[1].text + ", clock stopped at " + gc.TimeTxt.text + " s");
+
+        PlayTerrain();
+    }
+
+    /// <summary>The terrain plugin: foliage patches are built around the camera and dropped behind it.</summary>
+    static void PlayTerrain()
+    {
+        Engine.Reset();
+        Time.timeScale = 1f;
+        var foliage = TerrainScene.Build();
+        TerrainScene.PaintAll(foliage, 0, 1);
+        Engine.Run(1f);
+        var built = foliage.Types.SelectMany(t => t.PatchesHolder.PatchObjects.Where(p => p)).ToList();
+        Console.WriteLine("[terrain] camera at " + Camera.main.transform.position + ": " + TerrainScene.Patches(foliage, 0) + " grass and " + TerrainScene.Patches(foliage, 1) + " bush patches built");
+        Camera.main.transform.position = new Vector3(90, 20, 90);
+        Engine.Run(1f);
+        Console.WriteLine("[terrain] camera moved to " + Camera.main.transform.position + ": " + built.Count(p => !p) + " of those destroyed; " + TerrainScene.Patches(foliage, 0) + " grass and " + TerrainScene.Patches(foliage, 1) + " bush patches now");
     }
 }

@@ -209,7 +209,12 @@ namespace UnityEngine
         public float this[int row, int column]
         {
             get { return M[row * 4 + column]; }
-            set { M[row * 4 + column] = value; }
+            set
+            {
+                // Copied on write, so a copied matrix keeps its own values.
+                m = (float[])M.Clone();
+                m[row * 4 + column] = value;
+            }
         }
 
         public static Matrix4x4 identity

@@ -204,6 +204,8 @@ public class LAMBatchedFoliage_PatchesHolder : MonoBehaviour
     /// </summary>
     private void Cull(int objIndex, int distance)
     {
+        // LAMPatches is in build order, so the patch is found through its object instead.
+        PatchCulling pc = PatchObjects[objIndex] ? PatchObjects[objIndex].GetComponent<PatchCulling>() : null;
         if (MergeGeometry)
         {
             GameObject go = PatchObjects[objIndex];
@@ -219,20 +221,16 @@ public class LAMBatchedFoliage_PatchesHolder : MonoBehaviour
         }
         else
         {
-            if (objIndex >= LAMPatches.Count)
-                return;
-
-            PatchCulling pc = LAMPatches[objIndex];
             if (!pc)
                 return;
 
-            LAMPatches[objIndex].RendererEnabled(distance < 3);
+            // Band 2 is beyond maxDistance, so patch renderers show only in bands 0 and 1.
+            pc.RendererEnabled(distance < 2);
         }
 
-        // This step indexes LAMPatches even for merged geometry, so it expects that list to hold
-        // an entry at objIndex.
+        // This step expects a PatchCulling on the patch object even for merged geometry.
         if (distance < 3)
-            LAMPatches[objIndex].ShadowCastingMode(distance == 0 ? UnityEngine.Rendering.ShadowCastingMode.Off : m_DefaultShadowMode);
+            pc.ShadowCastingMode(distance == 0 ? UnityEngine.Rendering.ShadowCastingMode.Off : m_DefaultShadowMode);
     }
 
     /// <summary>

@@ -715,6 +715,9 @@ namespace NorvoLor.LAM
 			if (Application.isPlaying && TryDestroyPatchCycle(centerX, centerY, PatchType.GrassPatch))
 				return;
 
+			if (TryBuildPatchRuntime(centerX, centerY, ref MsToUpdateLeft, PatchType.DynamicPatch))
+				return;
+
 			if (TryBuildPatchCycle(centerX, centerY, ref MsToUpdateLeft, PatchType.DynamicPatch))
 				return;
 
