@@ -398,9 +398,9 @@ public class LAMDetailsAutoPainter : MonoBehaviour
         float b = m_AlphaMaps[yy, x, alphaIndex];
         float c = m_AlphaMaps[y, xx, alphaIndex];
         float d = m_AlphaMaps[yy, xx, alphaIndex];
-        var ab = a * fy + c * (1 - fy);
-        var cd = b * fy + d * (1 - fy);
-        return ab * fx + cd * (1 - fx);
+        var ac = a * (1 - fx) + c * fx;
+        var bd = b * (1 - fx) + d * fx;
+        return ac * (1 - fy) + bd * fy;
     }
 
     private int ProbRound(float v, float rnd)
@@ -431,8 +431,8 @@ public class LAMDetailsAutoPainter : MonoBehaviour
                 break;
             case LAMMultiPaintLayer.LayerType.BatchedFoliage:
                 Batched.SetTypeDataRect(0, 0, layer.PaintLayer.DetailIndex, new int[m_Terrain.terrainData.detailHeight, m_Terrain.terrainData.detailWidth]);
-                // Only this layer's type is rebuilt, across the whole terrain (bit 1 << index).
-                Batched.UpdateTypesSync(1 << index, new Rect(0f, 0f, 1f, 1f), PatchType.DynamicPatch);
+                // Only the cleared type is rebuilt, across the whole terrain (bit 1 << DetailIndex).
+                Batched.UpdateTypesSync(1L << layer.PaintLayer.DetailIndex, new Rect(0f, 0f, 1f, 1f), PatchType.DynamicPatch);
                 break;
         }
     }

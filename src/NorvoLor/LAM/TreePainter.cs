@@ -44,11 +44,11 @@ namespace NorvoLor.LAM
                     {
                         var pos = new Vector2(uv.x + (float)x / (float)td.detailWidth, uv.y + (float)y / (float)td.detailHeight); //UV
 
-                        // Noise coordinates are (xStart + y, yStart + x) here and on the next
+                        // Noise coordinates are (xStart + x, yStart + y) here and on the next
                         // lines, so the same cell always gets the same variation when repainted.
-                        var scale = ScaleVariation.Get(random1.GetValue01(xStart + y, yStart + x));
-                        var heightScale = HeightVariation.Get(random2.GetValue01(xStart + y, yStart + x));
-                        var color = ColorVariation.Evaluate(random3.GetValue01(xStart + y, yStart + x));
+                        var scale = ScaleVariation.Get(random1.GetValue01(xStart + x, yStart + y));
+                        var heightScale = HeightVariation.Get(random2.GetValue01(xStart + x, yStart + y));
+                        var color = ColorVariation.Evaluate(random3.GetValue01(xStart + x, yStart + y));
 
                         var instance = new TreeInstance
                         {
@@ -57,7 +57,7 @@ namespace NorvoLor.LAM
                             heightScale = scale * heightScale,
                             position = new Vector3(pos.x, td.GetInterpolatedHeight(pos.x, pos.y) / td.size.y, pos.y), //pos normalized
                             prototypeIndex = detailIndex,
-                            rotation = random1.GetValue(xStart + y, yStart + x) * 2 * Mathf.PI,
+                            rotation = random1.GetValue(xStart + x, yStart + y) * 2 * Mathf.PI,
                             widthScale = scale,
                         };
 
