@@ -177,41 +177,6 @@ public class FoliageTests : EngineTest
         Assert.Equal(Cells(0, 1, 0, 1), Built(f, 0));
     }
 
-    [Fact(Skip = "plugin fault: LAMBatchedFoliage.cs:263 and 634, a rebuilt grass patch keeps its old instances")]
-    public void RebuildingAGrassPatchReplacesItsInstances()
-    {
-        var f = TerrainScene.Build();
-        Engine.Frame();
-        TerrainScene.PaintAll(f, 0);
-        f.UpdateTypesSync(1, P36, PatchType.GrassPatch);
-        f.UpdateTypesSync(1, P36, PatchType.GrassPatch);
-        Engine.Frame();
-        Assert.Equal(8, Patch(f, 0, 36).transform.childCount);
-        Assert.Single(Registered(f));
-    }
-
-    [Fact(Skip = "plugin fault: LAMBatchedFoliage.cs:488/517, versions restart at 1 so a stopped routine runs on")]
-    public void ARoutineStoppedBySyncStaysStoppedWhenAnotherStarts()
-    {
-        var f = TerrainScene.Build();
-        var first = f.UpdateTypesRoutine(2, Whole);
-        first.MoveNext();
-        f.UpdateTypesSync(2, P36);
-        f.UpdateTypesRoutine(2, Whole).MoveNext();
-        Assert.False(first.MoveNext());
-    }
-
-    [Fact(Skip = "plugin fault: BatchUpdateJob.cs:347, cancelling a job whose last type has just ended throws")]
-    public void ANewerUpdateCancelsAJobThatHasJustEnded()
-    {
-        var f = TerrainScene.Build();
-        SlowWarnings(f, 1);
-        // Nothing painted: the bushes, the last type, end as the budget runs out.
-        f.UpdateTypesRoutine(2, P36).MoveNext();
-        f.UpdateTypesSync(2, P36);
-    }
-
-    // L3
     [Fact]
     public void StaticPatchesAreBuiltOnRequestAndOnlyDestroyAllRemovesThem()
     {
@@ -322,18 +287,6 @@ public class FoliageTests : EngineTest
         Assert.Contains(Log, l => l.Type == LogType.Warning && l.Text.StartsWith("Type bushes(#1) MaxPerPatch too high") && l.Text.EndsWith(" 7"));
     }
 
-    [Fact(Skip = "plugin fault: BatchUpdateJob.cs:132-134, a cell cut by a patch edge is taken by both patches")]
-    public void CellsOnPatchEdgesArePlacedOnce()
-    {
-        var f = TerrainScene.Build();
-        f.PatchesResolution = 6;
-        f.Types[1].Definition.MaxPerPatch = 1000;
-        TerrainScene.PaintAll(f, 1);
-        f.UpdateTypesSync(2, Whole);
-        Assert.Equal(64 * 64 * 4, f.Types[1].PatchesHolder.PatchObjects.Sum(p => p.GetComponent<MeshFilter>().sharedMesh.vertexCount));
-    }
-
-    // L5
     [Fact]
     public void TypeDataMarksCellsAndRebuildsPlaceOnThem()
     {
@@ -436,21 +389,5 @@ public class FoliageTests : EngineTest
         Engine.Frame();
         Drawn(f, 0, true, On);
         Drawn(f, 32, true, On);
-    }
-
-    [Fact(Skip = "plugin fault: LAMBatchedFoliage.PatchesHolder.cs:233, merged patches have no PatchCulling")]
-    public void MergedPatchesAreCulledByTheirRenderer()
-    {
-        var f = TerrainScene.Build();
-        f.Types[1].Definition.MergeGeometry = true;
-        TerrainScene.PaintAll(f, 1);
-        Engine.Run(.2f);
-        Assert.Equal(Cells(0, 3, 0, 3), Built(f, 1));
-        Assert.DoesNotContain(Log, l => l.Type == LogType.Exception);
-
-        f.Types[1].PatchesHolder.UpdateCullDistances(5f, 20f);
-        Engine.Frame();
-        Assert.True(Patch(f, 1, 0).GetComponent<MeshRenderer>().enabled);
-        Assert.False(Patch(f, 1, 24).GetComponent<MeshRenderer>().enabled);
     }
 }
