@@ -13,7 +13,6 @@ namespace UnityEngine
     {
         public bool isPlaying { get; private set; }
         public void Play() { isPlaying = true; }
-        public void Stop() { isPlaying = false; }
     }
 
     public class Animation : Behaviour { }
@@ -97,8 +96,6 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.SceneManagement
 {
-    public static class SceneManager
-    {
-        public static void LoadScene(int sceneBuildIndex) { Application.LoadLevel(sceneBuildIndex); }
-    }
+    /// <summary>GameController only says `using UnityEngine.SceneManagement;`; a namespace is seen across assemblies only through a type.</summary>
+    public static class SceneManager { }
 }

@@ -144,16 +144,6 @@ namespace UnityEngine
             s_Invokes.Add(new PendingInvoke { Target = target, Method = method, Due = Time.time + delay });
         }
 
-        internal static void CancelInvokes(MonoBehaviour target, string method)
-        {
-            s_Invokes.RemoveAll(i => i.Target == target && (method == null || i.Method == method));
-        }
-
-        internal static bool IsInvoking(MonoBehaviour target, string method)
-        {
-            return s_Invokes.Any(i => i.Target == target && i.Method == method);
-        }
-
         static void RunInvokes()
         {
             foreach (var invoke in s_Invokes.Where(i => i.Due <= Time.time).OrderBy(i => i.Due).ToList())
@@ -171,10 +161,6 @@ namespace UnityEngine
             Step(c);
             return c;
         }
-
-        internal static void StopCoroutine(Coroutine c) { s_Coroutines.Remove(c); }
-        internal static void StopCoroutine(IEnumerator routine) { s_Coroutines.RemoveAll(c => c.Routine == routine); }
-        internal static void StopCoroutines(MonoBehaviour owner) { s_Coroutines.RemoveAll(c => c.Owner == owner); }
 
         static void RunCoroutines()
         {
@@ -231,14 +217,12 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float realtimeSinceStartup { get; private set; }
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
 
         internal static void Advance(float dt)
         {
             unscaledDeltaTime = dt;
-            realtimeSinceStartup += dt;
             deltaTime = dt * timeScale;
             time += deltaTime;
             frameCount++;
@@ -246,7 +230,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            time = deltaTime = unscaledDeltaTime = realtimeSinceStartup = 0f;
+            time = deltaTime = unscaledDeltaTime = 0f;
             frameCount = 0;
             timeScale = 1f;
         }
@@ -309,7 +293,6 @@ namespace UnityEngine
         public static float GetFloat(string key, float defaultValue = 0f) { return s_Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue; }
         public static void SetFloat(string key, float value) { s_Values[key] = value; }
         public static bool HasKey(string key) { return s_Values.ContainsKey(key); }
-        public static void DeleteKey(string key) { s_Values.Remove(key); }
         public static void DeleteAll() { s_Values.Clear(); }
     }
 }

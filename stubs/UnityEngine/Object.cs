@@ -14,13 +14,7 @@ namespace UnityEngine
     {
         None = 0,
         HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
+        NotEditable = 8
     }
 
     public class Object
@@ -81,47 +75,28 @@ namespace UnityEngine
             m_Destroyed = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object { return (T)Instantiate((Object)original); }
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             return (T)Instantiate((Object)original, position, rotation);
         }
 
+        /// <summary>
+        /// Copies a GameObject (or a component's GameObject) with its whole hierarchy and components,
+        /// placed at position and rotation; references inside the copied hierarchy point at the
+        /// copies. The copy's name gets "(Clone)".
+        /// </summary>
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
         {
-            return Clone(original, position, rotation);
-        }
-
-        public static Object Instantiate(Object original) { return Clone(original, null, null); }
-
-        /// <summary>
-        /// Copies a GameObject (or a component's GameObject) with its whole hierarchy and components;
-        /// references inside the copied hierarchy point at the copies. Other objects are cloned
-        /// shallowly. The copy's name gets "(Clone)".
-        /// </summary>
-        static Object Clone(Object original, Vector3? position, Quaternion? rotation)
-        {
-            if (original is GameObject || original is Component)
-            {
-                var root = original is GameObject g ? g : ((Component)original).gameObject;
-                var map = new Dictionary<Object, Object>();
-                var copy = root.CloneHierarchy(null, map);
-                foreach (var c in map.Values.OfType<Component>().ToList())
-                    RemapFields(c, map);
-                copy.name = root.name + "(Clone)";
-                if (position.HasValue)
-                {
-                    copy.transform.position = position.Value;
-                    copy.transform.rotation = rotation.Value;
-                }
-                copy.AwakeTree();
-                return map[original];
-            }
-            var clone = (Object)original.MemberwiseClone();
-            clone.name = original.name + "(Clone)";
-            clone.OnCloned();
-            return clone;
+            var root = original is GameObject g ? g : ((Component)original).gameObject;
+            var map = new Dictionary<Object, Object>();
+            var copy = root.CloneHierarchy(null, map);
+            foreach (var c in map.Values.OfType<Component>().ToList())
+                RemapFields(c, map);
+            copy.name = root.name + "(Clone)";
+            copy.transform.position = position;
+            copy.transform.rotation = rotation;
+            copy.AwakeTree();
+            return map[original];
         }
 
         internal virtual void OnCloned() { }
@@ -401,15 +376,9 @@ namespace UnityEngine
         /// <summary>Calls the named method, private ones too, after that many seconds of scaled time.</summary>
         public void Invoke(string methodName, float time) { Engine.QueueInvoke(this, methodName, time); }
 
-        public void CancelInvoke() { Engine.CancelInvokes(this, null); }
-        public void CancelInvoke(string methodName) { Engine.CancelInvokes(this, methodName); }
-        public bool IsInvoking(string methodName) { return Engine.IsInvoking(this, methodName); }
 
         /// <summary>Runs the routine up to its first yield now, then one step a frame as its yields ask.</summary>
         public Coroutine StartCoroutine(IEnumerator routine) { return Engine.StartCoroutine(this, routine); }
-        public void StopCoroutine(Coroutine routine) { Engine.StopCoroutine(routine); }
-        public void StopCoroutine(IEnumerator routine) { Engine.StopCoroutine(routine); }
-        public void StopAllCoroutines() { Engine.StopCoroutines(this); }
 
         /// <summary>Awake once, then OnEnable while enabled; Start follows before the first Update.</summary>
         internal void Activate()
