@@ -255,33 +255,57 @@ public class GameTests : EngineTest
         Assert.Equal(new[] { true, false, true }, Active(gc.PoliceLight1));
     }
 
-    [Fact]
-    public void LeavingTheLevelLoadsTheChosenScene()
+    static GameController TimeOut(GameController gc)
     {
-        var gc = Drive(3);
-        Time.timeScale = 0f;
+        gc.Leveltime[gc.LevelNo] = 2;
+        gc.Skipanim();
+        Engine.Run(0.2f);
+        gc.StartGame();
+        Engine.Run(3.5f);
+        Assert.True(gc.Panels[2].activeSelf);
+        return gc;
+    }
+
+    [Fact]
+    public void LeavingTheLevelStartsTheChosenSceneRunning()
+    {
+        // Restart from the lose panel the countdown brought up: the new level's intro plays and ends.
+        var gc = TimeOut(StartLevel(2));
         gc.Restart();
         Engine.Frame();
-        Engine.Frame();
         Assert.Equal(1, Application.loadedLevel);
-        Assert.NotSame(gc, GameController._instance);
         Assert.True(gc == null);
         Assert.Equal(1f, Time.timeScale);
+        gc = GameController._instance;
+        Engine.Run(10f);
+        Assert.False(gc.StartScene[2].activeSelf);
+        Assert.True(gc.Panels[4].activeSelf);
 
-        GameController._instance.MainMenu();
-        Engine.Frame();
+        // MainMenu from the lose panel: the title screen slides in.
+        TimeOut(gc).MainMenu();
         Engine.Frame();
         Assert.Equal(0, Application.loadedLevel);
-        Assert.NotNull(Object.FindObjectOfType<Allanimations>());
         Assert.Null(Object.FindObjectOfType<GameController>());
+        var title = Object.FindObjectOfType<Allanimations>().Title.transform;
+        float y = title.position.y;
+        Engine.Run(3f);
+        Assert.Equal(1f, Time.timeScale);
+        Assert.NotEqual(y, title.position.y);
 
-        Engine.LoadScene(1);
-        Engine.Frame();
-        GameController._instance.Next();
-        Engine.Frame();
+        // Next from the win panel of the newest level: the reward and the unlock are not repeated.
+        PlayerPrefs.SetInt("Levelunlocked", 14);
+        gc = Drive(14);
+        GameController.comptri = true;
+        Engine.Run(0.3f);
+        int coins = PlayerPrefs.GetInt("coins");
+        gc.Next();
+        Engine.Run(1f);
         Assert.Equal(0, Application.loadedLevel);
-        Assert.Equal(4, PlayerPrefs.GetInt("LevelSelected"));
+        Assert.Equal(15, PlayerPrefs.GetInt("LevelSelected"));
         Assert.Equal(1, PlayerPrefs.GetInt("lvlSelectiion"));
+        Assert.Equal(coins, PlayerPrefs.GetInt("coins"));
+        Assert.Equal(15, PlayerPrefs.GetInt("Levelunlocked"));
+        Assert.Equal(1f, Time.timeScale);
     }
 
     [Fact]

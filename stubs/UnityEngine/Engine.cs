@@ -94,11 +94,18 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// One frame: Start where due, Update, due invokes and coroutines, OnGUI and OnDrawGizmos,
-        /// then deferred destroys and a pending level load.
+        /// One frame: first a level load asked for since the last frame, so the old scene plays no
+        /// more; then Start where due, Update, due invokes and coroutines, OnGUI and OnDrawGizmos,
+        /// and deferred destroys.
         /// </summary>
         public static void Frame(float deltaTime = 1f / 60f)
         {
+            if (s_PendingLevel.HasValue)
+            {
+                int level = s_PendingLevel.Value;
+                s_PendingLevel = null;
+                LoadScene(level);
+            }
             Time.Advance(deltaTime);
             var behaviours = Behaviours();
             foreach (var b in behaviours)
@@ -127,12 +134,6 @@ namespace UnityEngine
             foreach (var obj in s_Destroys.ToList())
                 Object.DestroyImmediate(obj);
             s_Destroys.Clear();
-            if (s_PendingLevel.HasValue)
-            {
-                int level = s_PendingLevel.Value;
-                s_PendingLevel = null;
-                LoadScene(level);
-            }
         }
 
         static List<MonoBehaviour> Behaviours() { return ActiveComponents().OfType<MonoBehaviour>().ToList(); }
@@ -249,7 +250,7 @@ namespace UnityEngine
 
         public static int loadedLevel { get; internal set; }
 
-        /// <summary>Queues scene n: at the end of the frame the scene's objects go and scene n is built.</summary>
+        /// <summary>Queues scene n: before the next frame runs, the scene's objects go and scene n is built.</summary>
         public static void LoadLevel(int index) { Engine.QueueLevel(index); }
 
         public static void Quit()
