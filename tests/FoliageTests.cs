@@ -115,6 +115,19 @@ public class FoliageTests : EngineTest
         Assert.Equal(Cells(0, 3, 0, 3), Built(f, 1));
     }
 
+    [Fact]
+    public void ABudgetUnderAMillisecondBuildsOnePatchAFrame()
+    {
+        var f = TerrainScene.Build();
+        f.RuntimeFrameBudget = .001f;
+        TerrainScene.PaintAll(f, 0, 1);
+        Engine.Frame();
+        Assert.Equal(new[] { 0 }, Built(f, 0));
+        Assert.Null(f.Types[1].PatchesHolder);
+        Engine.Frame();
+        Assert.Equal(2, Built(f, 0).Length);
+    }
+
     // L2
     [Fact]
     public void UpdateTypesSyncRebuildsTheMaskedTypesInTheRect()
@@ -138,6 +151,15 @@ public class FoliageTests : EngineTest
         f.UpdateTypesSync(2, P36);
         Assert.Equal(Cells(4, 5, 4, 5).Skip(1), Built(f, 1));
         Assert.Equal(Cells(4, 5, 4, 5), Built(f, 0));
+
+        // A rebuilt grass patch holds only its new instances, and is registered once.
+        var old = Registered(f).Single(p => p.gameObject == Patch(f, 0, 36));
+        f.UpdateTypesSync(1, P36, PatchType.GrassPatch);
+        Assert.Equal(8, Patch(f, 0, 36).transform.childCount);
+        Assert.Equal(Grass(f, 36), Patch(f, 0, 36).GetComponentsInChildren<MeshRenderer>().Skip(1));
+        Assert.Single(Patch(f, 0, 36).GetComponents<PatchCulling>());
+        Assert.DoesNotContain(old, Registered(f));
+        Assert.Equal(4, Registered(f).Count);
     }
 
     [Fact]
@@ -158,6 +180,22 @@ public class FoliageTests : EngineTest
             progress.Add((float)second.Current);
         Assert.Equal(Enumerable.Range(0, 64).Select(i => i / 64f), progress.Distinct());
         Assert.Equal(64, Built(f, 1).Length);
+    }
+
+    [Fact]
+    public void ANewerUpdateCancelsARoutineThatHasJustPassedItsLastType()
+    {
+        var f = TerrainScene.Build();
+        // Patch 36 has no bushes, so the routine's first slice spends its budget on the warning
+        // and ends after the last type, before the job is complete.
+        SlowWarnings(f, 1);
+        var first = f.UpdateTypesRoutine(2, P36);
+        Assert.True(first.MoveNext());
+
+        f.UpdateTypesSync(2, P36);
+
+        Assert.False(first.MoveNext());
+        Assert.Empty(Built(f, 1));
     }
 
     [Fact]
@@ -243,6 +281,7 @@ public class FoliageTests : EngineTest
     public void InstancePrefabsGoUnderThePatchNamedByTheirCell()
     {
         var f = TerrainScene.Build();
+        Engine.Frame();
         f.Types[1].Definition.InstancePrefab = Engine.Prefab(new GameObject("stone"));
         TerrainScene.PaintAll(f, 1);
         f.UpdateTypesSync(2, P36);
@@ -257,6 +296,12 @@ public class FoliageTests : EngineTest
             Assert.InRange(int.Parse(cell.Groups[2].Value), 32, 39);
             OnPatch36(f, s.position);
         });
+
+        // Rebuilt in play, the old instances are destroyed once each and new ones take their place.
+        Assert.True(System.Threading.Tasks.Task.Run(() => f.UpdateTypesSync(2, P36)).Wait(10000));
+        Engine.Frame();
+        Assert.Equal(8, Patch(f, 1, 36).transform.childCount);
+        Assert.All(stones, s => Assert.True(s == null));
     }
 
     [Fact]

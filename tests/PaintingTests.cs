@@ -120,6 +120,8 @@ public class PaintingTests : EngineTest
         // Bushes on both textures, but not on the slope.
         Assert.True(Typed(painter, 1, 20, 20) && Typed(painter, 1, 40, 31));
         Assert.False(Typed(painter, 1, 40, 34) || Typed(painter, 1, 10, 10));
+        // Their patches are rebuilt over the painted rect: patches 2-5 across, 2-4 up to the slope.
+        Assert.Equal(4 * 3, TerrainScene.Patches(painter.Batched, 1));
     }
 
     [Fact]
@@ -147,6 +149,24 @@ public class PaintingTests : EngineTest
         Assert.InRange(counts.Max(), 16, 20);
         Paint(painter, new Rect(0, 0, 1, 1));
         Assert.Equal(counts, Data(painter).GetDetailLayer(0, 0, N, N, 2).Cast<int>());
+        // The noise belongs to the cell, so repainting a part changes nothing.
+        Paint(painter, new Rect(.25f, .25f, .25f, .25f));
+        Assert.Equal(counts, Data(painter).GetDetailLayer(0, 0, N, N, 2).Cast<int>());
+    }
+
+    [Fact]
+    public void PaintWeighsOnlyTheToolLayersTheShaderKeeps()
+    {
+        var painter = Painter(L(Kind.BuiltInDetail, 0, 1, 0, 3));
+        var tool = painter.GetComponent<LAMTerrainTool>();
+        tool.Shader = LAMTerrainTool.ShaderType.DisplacementWith3Layers;
+        tool.Layers = Enumerable.Range(0, 4).Select(i => new LAMTerrainTool.LayerDefinition()).ToArray();
+        tool.EnsureLayerCount();
+        painter.UpdateMaps();
+
+        Paint(painter, new Rect(0, 0, 1, 1));
+
+        Assert.Equal(new[] { 3, 0 }, new[] { Detail(painter, 0, 20, 20), Detail(painter, 0, 40, 20) });
     }
 
     [Fact]

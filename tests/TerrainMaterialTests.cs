@@ -222,6 +222,10 @@ public class TerrainMaterialTests : EngineTest
         Engine.Run(1f);
         Assert.NotEmpty(grass.PatchesHolder.LAMPatches);
         Assert.All(grass.PatchesHolder.LAMPatches, p => Assert.Equal(4, p.DetailPatches.Length));
+        // Level 0 has no grass shadows in any band, also after the camera moves.
+        Camera.main.transform.position = new Vector3(52, 20, 10);
+        Engine.Run(1f);
+        Assert.All(grass.PatchesHolder.LAMPatches.Where(p => p).SelectMany(p => p.DetailPatches), r => Assert.Equal(ShadowCastingMode.Off, r.shadowCastingMode));
     }
 
     [Fact]

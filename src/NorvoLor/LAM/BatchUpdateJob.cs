@@ -52,8 +52,8 @@ namespace NorvoLor.LAM
 		}
 
 		/// <summary>
-		/// Repeats DoUpdate until the budget is spent or the job ends, then returns elapsed whole
-		/// milliseconds.
+		/// Repeats DoUpdate until the budget is spent or the job ends, then returns the elapsed
+		/// milliseconds with their fraction.
 		/// </summary>
 		public float Update(float maxMs) {
 			m_Stopwatch.Reset();
@@ -61,7 +61,7 @@ namespace NorvoLor.LAM
 
 			while (DoUpdate(maxMs)) { }
 			
-			return m_Stopwatch.ElapsedMilliseconds;
+			return (float)m_Stopwatch.Elapsed.TotalMilliseconds;
 		}
 
 		/// <summary>
@@ -344,9 +344,9 @@ namespace NorvoLor.LAM
 		/// </summary>
 		public void CancelJob() {
 			if (m_Complete) { return; }
-			var type = m_Foliage.Types[m_TypeIndex];
-			if (m_TypeInProgress && m_PatchRootObject && type.InstancePrefab) {
-				m_Foliage.ClearPatch(m_PatchIndex, type, false);
+			// m_TypeIndex is past the last type once it ended, so the type is read only while one is in progress.
+			if (m_TypeInProgress && m_PatchRootObject && m_Foliage.Types[m_TypeIndex].InstancePrefab) {
+				m_Foliage.ClearPatch(m_PatchIndex, m_Foliage.Types[m_TypeIndex], false);
 			}
 			m_Complete = true;
 		}

@@ -228,9 +228,10 @@ public class LAMBatchedFoliage_PatchesHolder : MonoBehaviour
             pc.RendererEnabled(distance < 2);
         }
 
-        // This step expects a PatchCulling on the patch object even for merged geometry.
+        // This step expects a PatchCulling on the patch object even for merged geometry. A type
+        // whose quality level disables its shadows keeps them off in every band.
         if (distance < 3)
-            pc.ShadowCastingMode(distance == 0 ? UnityEngine.Rendering.ShadowCastingMode.Off : m_DefaultShadowMode);
+            pc.ShadowCastingMode(distance == 0 || m_BatchedFoliage.Types[m_LayerIndex].ForceDisableShadows ? UnityEngine.Rendering.ShadowCastingMode.Off : m_DefaultShadowMode);
     }
 
     /// <summary>

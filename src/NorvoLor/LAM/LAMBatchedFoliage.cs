@@ -314,16 +314,16 @@ namespace NorvoLor.LAM
 						if (!Application.isPlaying)
 						{
 							// Children are removed from the last index down; DestroyImmediate
-							// detaches each at once so the count shrinks, while in play mode
-							// Destroy is deferred and the childCount check depends on when the
-							// engine detaches them.
+							// detaches each at once so the count shrinks.
 							while (tr.childCount > 0)
 								DestroyImmediate(tr.GetChild(tr.childCount - 1).gameObject);
 						}
 						else
 						{
-							while (tr.childCount > 0)
-								Destroy(tr.GetChild(tr.childCount - 1).gameObject);
+							// Destroy is deferred and the count does not shrink, so each child is
+							// destroyed once.
+							for (int i = tr.childCount - 1; i >= 0; i--)
+								Destroy(tr.GetChild(i).gameObject);
 						}
 					}
 				}
@@ -581,6 +581,9 @@ namespace NorvoLor.LAM
 		public GameObject ResetPatchObject(int patchIndex, int typeIndex)
 		{
 			var type = Types[typeIndex];
+			// A grass patch holds its instances and its PatchCulling, so a reused one is replaced.
+			if (type.PatchType == PatchType.GrassPatch)
+				ClearPatch(patchIndex, type, true);
 
 			var go = GetPatchObject(patchIndex, type);
             
@@ -630,7 +633,7 @@ namespace NorvoLor.LAM
 					meshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 				type.PatchesHolder.AddObject(patchIndex, go);
 			}
-			// Also run on existing objects so a reused patch starts empty.
+			// Also run on existing non-grass objects so a reused patch starts empty.
 			ClearPatch(patchIndex, type, false);
 			return go;
 		}

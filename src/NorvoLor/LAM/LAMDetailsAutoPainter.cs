@@ -193,7 +193,7 @@ public class LAMDetailsAutoPainter : MonoBehaviour
 
                         // k counts only the layers that are repainted, so it stays aligned with
                         // m_PaintLayers.
-                        m_PaintLayers[k].Data[jj, ii] = PaintSample(i, ii, jj, sample, ref sum);
+                        m_PaintLayers[k].Data[jj, ii] = PaintSample(i, ii + xStart, jj + yStart, sample, ref sum);
                         for (int j = 0; j < k; j++)
                         {
                             // When two layers target the same detail, the earlier layer's count is
@@ -216,6 +216,9 @@ public class LAMDetailsAutoPainter : MonoBehaviour
         // The constant offset keeps the placement noise separate from the per-layer noise seeds.
         LAMMultiPaintLayer.ApplyLayers(m_PaintLayers, xStart, yStart, m_Terrain, RandomSeed + 326457,
             out batchedMask);
+        // The batched types that were written are rebuilt over the painted rect.
+        if (batchedMask != 0)
+            Batched.UpdateTypesSync(batchedMask, rect, PatchType.All);
 
         m_Terrain.Flush();
     }
@@ -240,6 +243,7 @@ public class LAMDetailsAutoPainter : MonoBehaviour
         }
     }
 
+    /// <summary>ii and jj are the cell's detail coordinates, so the noise read at them is the same for any painted rect.</summary>
     private int PaintSample(int layerIndex, int ii, int jj, TerrainSample sample, ref float sum)
     {
         LayerDefinition layer = Layers[layerIndex];
@@ -353,7 +357,9 @@ public class LAMDetailsAutoPainter : MonoBehaviour
         if (m_TerrainTool)
         {
             float totalWeights = 0f;
-            for (int i = 0; i < m_TerrainTool.Layers.Length; i++)
+            // Only the tool layers that have a weight: the tool drops layers past the shader's.
+            int count = Math.Min(m_TerrainTool.Layers.Length, result.LayerWeights.Length);
+            for (int i = 0; i < count; i++)
             {
                 var layerDef = m_TerrainTool.GetLayer(i);
                 if (layerDef.TextureBleed > 0f)
@@ -376,7 +382,7 @@ public class LAMDetailsAutoPainter : MonoBehaviour
             // normalize
             if (totalWeights > 0f)
             {
-                for (int i = 0; i < m_TerrainTool.Layers.Length; i++)
+                for (int i = 0; i < count; i++)
                 {
                     // Rescales the weights so their total equals the original painted sum.
                     result.LayerWeights[i] *= sum / totalWeights;
