@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using NorvoLor.LAM;
 using NorvoLor.LAM.Constants;
 using UnityEngine;
@@ -278,7 +280,7 @@ public class FoliageTests : EngineTest
     }
 
     [Fact]
-    public void InstancePrefabsGoUnderThePatchNamedByTheirCell()
+    public async Task InstancePrefabsGoUnderThePatchNamedByTheirCell()
     {
         var f = TerrainScene.Build();
         Engine.Frame();
@@ -298,7 +300,7 @@ public class FoliageTests : EngineTest
         });
 
         // Rebuilt in play, the old instances are destroyed once each and new ones take their place.
-        Assert.True(System.Threading.Tasks.Task.Run(() => f.UpdateTypesSync(2, P36)).Wait(10000));
+        await Task.Run(() => f.UpdateTypesSync(2, P36)).WaitAsync(TimeSpan.FromSeconds(10));
         Engine.Frame();
         Assert.Equal(8, Patch(f, 1, 36).transform.childCount);
         Assert.All(stones, s => Assert.True(s == null));
