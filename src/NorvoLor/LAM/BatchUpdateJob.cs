@@ -344,7 +344,8 @@ namespace NorvoLor.LAM
 		/// </summary>
 		public void CancelJob() {
 			if (m_Complete) { return; }
-			// m_TypeIndex is past the last type once it ended, so the type is read only while one is in progress.
+			// m_TypeIndex is past the last type once that one ended, so the type is read only while
+			// one is in progress.
 			if (m_TypeInProgress && m_PatchRootObject && m_Foliage.Types[m_TypeIndex].InstancePrefab) {
 				m_Foliage.ClearPatch(m_PatchIndex, m_Foliage.Types[m_TypeIndex], false);
 			}

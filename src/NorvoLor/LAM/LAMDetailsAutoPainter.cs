@@ -243,7 +243,10 @@ public class LAMDetailsAutoPainter : MonoBehaviour
         }
     }
 
-    /// <summary>ii and jj are the cell's detail coordinates, so the noise read at them is the same for any painted rect.</summary>
+    /// <summary>
+    /// ii and jj are the cell's detail coordinates, so the noise read at them is the same for any
+    /// painted rect.
+    /// </summary>
     private int PaintSample(int layerIndex, int ii, int jj, TerrainSample sample, ref float sum)
     {
         LayerDefinition layer = Layers[layerIndex];
