@@ -37,16 +37,15 @@ public class Coinsanimation : MonoBehaviour {
 			PlayerPrefs.SetInt ("lvlcoins", PlayerPrefs.GetInt ("lvlcoins") + 1);
 			coinscollection = false;
 
-			if (coinsicon.transform.position.x - animobject.transform.position.x <= 30f || coinsicon.transform.position.x - animobject.transform.position.x >= -30) {
-				if (coinsicon.transform.position.y - animobject.transform.position.y <= 30f || coinsicon.transform.position.y - animobject.transform.position.y >= -30) {
-					StartCoroutine (Delay ());
-				}
-			}
+			StartCoroutine (Delay ());
 		}
 	}
 
 	IEnumerator Delay()
 	{
+		// The image goes back only once its flight is within 30 units of the counter.
+		while (Mathf.Abs (coinsicon.transform.position.x - animobject.transform.position.x) > 30f || Mathf.Abs (coinsicon.transform.position.y - animobject.transform.position.y) > 30f)
+			yield return null;
 		yield return new WaitForSeconds (0.2f);
 		float xmove1 = orignalpos.x;
 		float ymove1 = orignalpos.y;

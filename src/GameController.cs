@@ -325,8 +325,9 @@ public class GameController : MonoBehaviour
         }
     }
     /// <summary>
-    /// The help panel hides every visible control, the HUD, the loading screen and the progress
-    /// bar. It records them in Loadedpanels so Helpcontinue can show them again, then freezes time.
+    /// The help panel hides every visible control, the HUD, the loading screen, the map and the
+    /// progress bar. It records them in Loadedpanels so Helpcontinue can show them again, then
+    /// freezes time.
     /// </summary>
     public void Help()
     {
@@ -337,8 +338,8 @@ public class GameController : MonoBehaviour
             if (Controls[i].activeInHierarchy)
             {
                 // Loadedpanels is laid out as Controls first, then the HUD at Controls.Length,
-                // Loading at +1 and the progress bar at +3. It needs at least Controls.Length + 4
-                // slots.
+                // Loading at +1, the map at +2 and the progress bar at +3. It needs at least
+                // Controls.Length + 4 slots.
                 Loadedpanels[i] = Controls[i];
                 Controls[i].SetActive(false);
                 print("all false");
@@ -359,8 +360,7 @@ public class GameController : MonoBehaviour
         }
         if (Map.activeInHierarchy)
         {
-            // The map is not recorded. Helpcontinue leaves it hidden, while Resume turns it back
-            // on.
+            Loadedpanels[(Controls.Length + 2)] = Map;
             Map.SetActive(false);
         }
         
@@ -379,7 +379,8 @@ public class GameController : MonoBehaviour
     }
     public void joystickOff()
     {
-        Controls[0].SetActive(false);
+        Controls[0].SetActive(true);
+        Controls[1].SetActive(false);
     }
     public void Helpcontinue()
     {
@@ -504,12 +505,10 @@ public class GameController : MonoBehaviour
 	{
         trafficSound.SetActive (false);
 		Panels [3].SetActive (true);
-		Loading.SetActive (false);
         Map.SetActive (false);
-        Progressbarpanel.SetActive(false);
         Time.timeScale = 0f;
-        // Unlike Help, inactive slots are not cleared here. An entry saved by an earlier pause or
-        // help can be shown again on Resume.
+        // As in Help, inactive slots are cleared so an entry saved by an earlier pause or help is
+        // not shown again on Resume.
         for (int i = 0; i <= Controls.Length-1; i++)
         {
             if (Controls[i].activeInHierarchy)
@@ -517,11 +516,16 @@ public class GameController : MonoBehaviour
                 Loadedpanels[i] = Controls[i];
                 Controls[i].SetActive(false);
             }
+            else
+            {
+                Loadedpanels[i] = null;
+            }
         }
         Loadedpanels[Controls.Length] = Panels[0];
         Panels[0].SetActive(false);
         if (Loading.activeInHierarchy)
         {
+            Loadedpanels[(Controls.Length + 1)] = Loading;
             Loading.SetActive(false);
         }
         if (Map.activeInHierarchy)
@@ -530,6 +534,7 @@ public class GameController : MonoBehaviour
         }
         if (Progressbarpanel.activeInHierarchy)
         {
+            Loadedpanels[(Controls.Length + 3)] = Progressbarpanel;
             Progressbarpanel.SetActive(false);
         }
     }
@@ -576,16 +581,15 @@ public class GameController : MonoBehaviour
     }
     public void DrivingControls()
     {
-        // This compares the base sprite's name. overrideSprite is what changes on screen, so
-        // sprite.name stays as the asset set in the editor.
-        if (Controlexaswitchbtn.GetComponent<Image>().sprite.name == "CAR1")
+        // This compares the name of the sprite shown, which is overrideSprite once it is set.
+        if (Controlexaswitchbtn.GetComponent<Image>().overrideSprite.name == "CAR1")
         {
             Controlexaswitchbtn.GetComponent<Image>().overrideSprite = Controlexaswitchimg[1];
             Previouscontrols.SetActive(true);
             Controlexaswitch.SetActive(false);
 
         }
-        else if (Controlexaswitchbtn.GetComponent<Image>().sprite.name == "UT")
+        else if (Controlexaswitchbtn.GetComponent<Image>().overrideSprite.name == "UT")
         {
             if (Controls[0].activeInHierarchy)
             {
@@ -599,7 +603,7 @@ public class GameController : MonoBehaviour
             // If neither Controls[0] nor Controls[3] is active, this hides whatever
             // Previouscontrols already holds.
             Previouscontrols.SetActive(false);
-            Controlexaswitch.SetActive(false);
+            Controlexaswitch.SetActive(true);
             Controlexaswitchbtn.GetComponent<Image>().overrideSprite = Controlexaswitchimg[0];
         }
     }

@@ -197,8 +197,7 @@ public class GameTests : EngineTest
 
         Assert.False(gc.Panels[5].activeSelf);
         Assert.Equal(new[] { true, false, true, false }, Active(gc.Controls));
-        Assert.True(gc.Panels[0].activeSelf && gc.Loading.activeSelf && gc.Progressbarpanel.activeSelf);
-        Assert.False(gc.Map.activeSelf);
+        Assert.True(gc.Panels[0].activeSelf && gc.Loading.activeSelf && gc.Progressbarpanel.activeSelf && gc.Map.activeSelf);
         Assert.Equal(1f, Time.timeScale);
     }
 
@@ -222,6 +221,12 @@ public class GameTests : EngineTest
         Assert.False(gc.Panels[3].activeSelf);
         Assert.True(gc.Controls[0].activeSelf && gc.Panels[0].activeSelf && gc.Map.activeSelf && gc.trafficSound.activeSelf);
         Assert.Equal(1f, Time.timeScale);
+
+        // Controls switched since the last pause are not brought back beside the current ones.
+        gc.joystickOn();
+        gc.Pause();
+        gc.Resume();
+        Assert.Equal(new[] { false, true, false, false }, Active(gc.Controls));
     }
 
     [Fact]
@@ -313,24 +318,30 @@ public class GameTests : EngineTest
     {
         var gc = Drive(0);
         var image = gc.Controlexaswitchbtn.GetComponent<UnityEngine.UI.Image>();
-        gc.Controls[0].SetActive(false);
         gc.DrivingControls();
         Assert.Same(gc.Controlexaswitchimg[1], image.overrideSprite);
         Assert.True(gc.Previouscontrols.activeSelf);
         Assert.False(gc.Controlexaswitch.activeSelf);
 
-        image.sprite = gc.Controlexaswitchimg[1];
-        gc.Controls[3].SetActive(true);
+        // The second press takes the UT branch: the driving controls give way to the other set.
         gc.Controls[0].SetActive(false);
+        gc.Controls[3].SetActive(true);
         gc.DrivingControls();
         Assert.Same(gc.Controls[3], gc.Previouscontrols);
         Assert.False(gc.Controls[3].activeSelf);
+        Assert.True(gc.Controlexaswitch.activeSelf);
         Assert.Same(gc.Controlexaswitchimg[0], image.overrideSprite);
+
+        // The third press switches back.
+        gc.DrivingControls();
+        Assert.True(gc.Controls[3].activeSelf);
+        Assert.False(gc.Controlexaswitch.activeSelf);
+        Assert.Same(gc.Controlexaswitchimg[1], image.overrideSprite);
 
         gc.joystickOn();
         Assert.Equal(new[] { false, true }, Active(gc.Controls).Take(2));
         gc.joystickOff();
-        Assert.False(gc.Controls[0].activeSelf);
+        Assert.Equal(new[] { true, false }, Active(gc.Controls).Take(2));
     }
 
     [Fact]

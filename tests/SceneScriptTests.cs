@@ -64,6 +64,9 @@ public class SceneScriptTests : EngineTest
         Assert.True(coins.animobject.activeSelf);
         Engine.Run(0.15f);
         Assert.True(coins.animobject.transform.position.x < -30f);
+        // The image reaches the counter before it goes back.
+        Engine.Run(0.45f);
+        AssertNear(coins.coinsicon.transform.position, coins.animobject.transform.position, 20f);
         Engine.Run(1f);
         Assert.False(coins.animobject.activeSelf);
         Assert.True(coins.animobject.GetComponent<Image>().enabled);

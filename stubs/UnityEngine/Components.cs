@@ -80,7 +80,9 @@ namespace UnityEngine.UI
     public class Image : Behaviour
     {
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get; set; }
+        Sprite m_OverrideSprite;
+        /// <summary>The sprite shown: the override once one is set, else sprite.</summary>
+        public Sprite overrideSprite { get { return m_OverrideSprite != null ? m_OverrideSprite : sprite; } set { m_OverrideSprite = value; } }
     }
 
     public class Text : Behaviour
