@@ -74,26 +74,26 @@ public class FoliageTests : EngineTest
         TerrainScene.PaintAll(f, 0, 1);
         Engine.Run(.5f);
 
-        // Grass reaches 20 units (one ring around the camera's patch), bushes 40 (three rings).
-        Assert.Equal(Cells(0, 1, 0, 1), Built(f, 0));
-        Assert.Equal(Cells(0, 3, 0, 3), Built(f, 1));
-        Assert.Equal(Built(f, 0).Select(i => Patch(f, 0, i).GetComponent<PatchCulling>()), Registered(f).OrderBy(p => p.name));
+        // Grass reaches 20 units (two rings around the camera's patch), bushes 40 (four rings).
+        Assert.Equal(Cells(0, 2, 0, 2), Built(f, 0));
+        Assert.Equal(Cells(0, 4, 0, 4), Built(f, 1));
+        Assert.Equal(Built(f, 0).Select(i => Patch(f, 0, i).GetComponent<PatchCulling>()).OrderBy(p => p.name), Registered(f).OrderBy(p => p.name));
         Assert.All(Built(f, 0), i => Assert.Equal(8, Grass(f, i).Length));
         Assert.All(Built(f, 1), i => Assert.Equal(8 * 4, MeshOf(f, i).vertexCount));
 
         var left = Built(f, 0).Select(i => Patch(f, 0, i)).ToList();
         Camera.main.transform.position = new Vector3(90, 20, 90);
         Engine.Run(1f);
-        Assert.Equal(Cells(6, 7, 6, 7), Built(f, 0));
-        // Removal keeps the patches on the edge of the range: (3, 3) stays.
-        Assert.Equal(Cells(4, 7, 4, 7).Prepend(27), Built(f, 1));
+        Assert.Equal(Cells(5, 7, 5, 7), Built(f, 0));
+        // The outermost ring in range is built, and removal keeps it: (3, 3) stays.
+        Assert.Equal(Cells(3, 7, 3, 7), Built(f, 1));
         Assert.All(left, p => Assert.True(p == null));
-        Assert.Equal(4, Registered(f).Count(p => p));
+        Assert.Equal(9, Registered(f).Count(p => p));
 
         Camera.main.transform.position = new Vector3(10, 20, 10);
         Engine.Run(1f);
-        Assert.Equal(Cells(0, 1, 0, 1), Built(f, 0));
-        Assert.Equal(4, Registered(f).Count);
+        Assert.Equal(Cells(0, 2, 0, 2), Built(f, 0));
+        Assert.Equal(9, Registered(f).Count);
     }
 
     [Fact]
@@ -113,8 +113,8 @@ public class FoliageTests : EngineTest
             Assert.Null(f.Types[1].PatchesHolder);
         }
         Engine.Run(.2f);
-        Assert.Equal(4, Registered(f).Count);
-        Assert.Equal(Cells(0, 3, 0, 3), Built(f, 1));
+        Assert.Equal(9, Registered(f).Count);
+        Assert.Equal(Cells(0, 4, 0, 4), Built(f, 1));
     }
 
     [Fact]
@@ -214,7 +214,7 @@ public class FoliageTests : EngineTest
 
         while (update.MoveNext()) { }
         Engine.Frame();
-        Assert.Equal(Cells(0, 1, 0, 1), Built(f, 0));
+        Assert.Equal(Cells(0, 2, 0, 2), Built(f, 0));
     }
 
     [Fact]
@@ -239,7 +239,7 @@ public class FoliageTests : EngineTest
         Assert.Empty(Built(f, 0));
         f.RunDestroy();
         Engine.Run(.2f);
-        Assert.Equal(Cells(6, 7, 6, 7), Built(f, 0));
+        Assert.Equal(Cells(5, 7, 5, 7), Built(f, 0));
     }
 
     // L4
@@ -277,6 +277,15 @@ public class FoliageTests : EngineTest
             OnPatch36(f, r.transform.position);
         });
         Assert.Contains(Patch(f, 0, 36).GetComponent<PatchCulling>(), Registered(f));
+
+        // Under a non-uniform scale the tangents stay in the surface, square to the normals.
+        var builder = new MeshBuilder();
+        var tangled = TerrainScene.Quad();
+        tangled.tangents = Enumerable.Repeat(new Vector4(1, 0, 0, 1), 4).ToArray();
+        builder.Reset(tangled);
+        builder.AddMeshInstance(Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(3, 1, 1)) * Matrix4x4.TRS(Vector3.zero, Quaternion.Euler(0, 45, 0), Vector3.one), Color.white);
+        var skewed = builder.CreateMesh();
+        Assert.All(Enumerable.Range(0, 4), i => Assert.InRange(Vector3.Dot(skewed.normals[i], skewed.tangents[i]), -1e-4f, 1e-4f));
     }
 
     [Fact]
@@ -394,8 +403,8 @@ public class FoliageTests : EngineTest
         Assert.Equal(bushes, Built(f, 1));
 
         Engine.Frame();
-        Assert.Equal(Cells(0, 1, 0, 1), Built(f, 0));
-        Assert.Equal(4, Registered(f).Count);
+        Assert.Equal(Cells(0, 2, 0, 2), Built(f, 0));
+        Assert.Equal(9, Registered(f).Count);
     }
 
     // L6
@@ -404,13 +413,17 @@ public class FoliageTests : EngineTest
     {
         var f = TerrainScene.Build();
         f.GrassRebuildDistance = 100f;
-        TerrainScene.PaintAll(f, 0);
-        Engine.Run(.2f);
+        f.Types[1].Definition.MergeGeometry = true;
+        TerrainScene.PaintAll(f, 0, 1);
+        Engine.Run(.5f);
         // Patch edges from the camera: (0, 0) 6, (3, 0) 28, (7, 7) 110; bands end at 20 and 60.
         Assert.Equal(64, Built(f, 0).Length);
         Drawn(f, 0, true, Off);
         Drawn(f, 24, true, On);
         Drawn(f, 63, false, On);
+        // A merged bush patch has no PatchCulling: its own renderer is culled the same way.
+        Func<int, (bool, UnityEngine.Rendering.ShadowCastingMode)> bush = i => (Patch(f, 1, i).GetComponent<MeshRenderer>().enabled, Patch(f, 1, i).GetComponent<MeshRenderer>().shadowCastingMode);
+        Assert.Equal(new[] { (true, Off), (true, On), (false, On) }, new[] { bush(0), bush(24), bush(63) });
 
         Camera.main.transform.position = new Vector3(90, 20, 90);
         Engine.Frame();

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using NorvoLor.LAM;
+using NorvoLor.LAM.Constants;
 using UnityEngine;
 using Xunit;
 using Kind = NorvoLor.LAM.LAMMultiPaintLayer.LayerType;
@@ -229,6 +230,12 @@ public class PaintingTests : EngineTest
         Assert.True(Typed(painter, 0, 5, 5));
         // The cleared type (not the layer's index) is rebuilt: its patches are gone.
         Assert.Equal(0, TerrainScene.Patches(foliage, 1));
+        // So are a cleared grass type's.
+        foliage.UpdateTypesSync(1, new Rect(0, 0, 1, 1), PatchType.GrassPatch);
+        Assert.Equal(1, TerrainScene.Patches(foliage, 0));
+        painter.Layers[2].PaintLayer.DetailIndex = 0;
+        painter.ClearLayer(2);
+        Assert.Equal(0, TerrainScene.Patches(foliage, 0));
     }
 
     [Fact]

@@ -228,10 +228,13 @@ public class LAMBatchedFoliage_PatchesHolder : MonoBehaviour
             pc.RendererEnabled(distance < 2);
         }
 
-        // This step expects a PatchCulling on the patch object even for merged geometry. A type
-        // whose quality level disables its shadows keeps them off in every band.
-        if (distance < 3)
-            pc.ShadowCastingMode(distance == 0 || m_BatchedFoliage.Types[m_LayerIndex].ForceDisableShadows ? UnityEngine.Rendering.ShadowCastingMode.Off : m_DefaultShadowMode);
+        // Merged geometry has no PatchCulling, so its renderer takes the mode. A type whose
+        // quality level disables its shadows keeps them off in every band.
+        var shadowMode = distance == 0 || m_BatchedFoliage.Types[m_LayerIndex].ForceDisableShadows ? UnityEngine.Rendering.ShadowCastingMode.Off : m_DefaultShadowMode;
+        if (distance < 3 && MergeGeometry)
+            m_PatchCull[objIndex].Renderer.shadowCastingMode = shadowMode;
+        else if (distance < 3)
+            pc.ShadowCastingMode(shadowMode);
     }
 
     /// <summary>

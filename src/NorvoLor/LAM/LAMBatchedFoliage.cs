@@ -744,8 +744,9 @@ namespace NorvoLor.LAM
 				? Mathf.CeilToInt(Mathf.Max(RuntimeRebuildDistance / (m_Terrain.terrainData.size.x / PatchesResolution), RuntimeRebuildDistance / (m_Terrain.terrainData.size.z / PatchesResolution)))
 				: Mathf.CeilToInt(Mathf.Max(GrassRebuildDistance / (m_Terrain.terrainData.size.x / PatchesResolution), GrassRebuildDistance / (m_Terrain.terrainData.size.z / PatchesResolution)));
             // Rings grow outward from the camera so near patches build first; the centre ring is
-            // handled by the caller, and the loop stops one ring short of loadRadius.
-            for (int r = 1; r < loadRadius; r++)
+            // handled by the caller, and the last ring is loadRadius, the edge that
+            // TryDestroyPatchCycle keeps.
+            for (int r = 1; r <= loadRadius; r++)
 			{
 				int minx = Math.Max(0, cx - r);
 				int maxx = Math.Min(cx + r, PatchesResolution - 1);

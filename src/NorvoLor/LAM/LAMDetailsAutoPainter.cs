@@ -369,8 +369,8 @@ public class LAMDetailsAutoPainter : MonoBehaviour
                 {
                     var floor = Mathf.Clamp01(max - layerDef.TextureBleed);
                     // Only weights within TextureBleed of the strongest one survive, rescaled to 0
-                    // to 1. When max equals floor this divides by zero.
-                    result.LayerWeights[i] = Mathf.Clamp01((result.LayerWeights[i] - floor) / (max - floor));
+                    // to 1. When max equals floor (no layer has weight) every weight is 0.
+                    result.LayerWeights[i] = max > floor ? Mathf.Clamp01((result.LayerWeights[i] - floor) / (max - floor)) : 0f;
                 }
                 else
                 {
@@ -440,8 +440,9 @@ public class LAMDetailsAutoPainter : MonoBehaviour
                 break;
             case LAMMultiPaintLayer.LayerType.BatchedFoliage:
                 Batched.SetTypeDataRect(0, 0, layer.PaintLayer.DetailIndex, new int[m_Terrain.terrainData.detailHeight, m_Terrain.terrainData.detailWidth]);
-                // Only the cleared type is rebuilt, across the whole terrain (bit 1 << DetailIndex).
-                Batched.UpdateTypesSync(1L << layer.PaintLayer.DetailIndex, new Rect(0f, 0f, 1f, 1f), PatchType.DynamicPatch);
+                // Only the cleared type is rebuilt, across the whole terrain (bit 1 << DetailIndex),
+                // whatever its patch type.
+                Batched.UpdateTypesSync(1L << layer.PaintLayer.DetailIndex, new Rect(0f, 0f, 1f, 1f), PatchType.All);
                 break;
         }
     }

@@ -92,8 +92,11 @@ namespace NorvoLor.LAM
         {
             QualitySettings.SetQualityLevel(levelData.QualityLevel);
 
-            // apply grass settings
-            m_GrassFadingMaterials.Clear();
+            // apply grass settings; the fade list is cleared only when ApplyGrassSettings goes on
+            // to refill it
+            var current = Levels[CurrentLevel];
+            if (force || levelData.GrassDensityMultiplier != current.GrassDensityMultiplier || levelData.DisableGrassShadows != current.DisableGrassShadows || levelData.GrassDrawDistance != current.GrassDrawDistance)
+                m_GrassFadingMaterials.Clear();
 
             // This must run before the fade loop below, since ApplyGrassSettings is what fills
             // m_GrassFadingMaterials.

@@ -184,6 +184,13 @@ namespace NorvoLor.LAM
             EnsureLayerCount();
         }
 
+        private void OnDestroy()
+        {
+            // The material EnsureInstance built goes with this component, so none is left behind.
+            if (m_MaterialInstance != null)
+                DestroyImmediate(m_MaterialInstance);
+        }
+
         private void EnsureInstance()
         {
             // The material is rebuilt only when none exists yet or the chosen shader type changed,

@@ -51,8 +51,8 @@ namespace NorvoLor.LAM
         /// </summary>
         public void AddMeshInstance(Matrix4x4 transform, Color colorModifier)
         {
-            // Normals and tangents go through the inverse transpose, so they stay perpendicular
-            // under non-uniform scale.
+            // Normals go through the inverse transpose and tangents, which lie in the surface,
+            // through the transform itself, so the two stay perpendicular under non-uniform scale.
             var invTransformT = transform.inverse.transpose;
             int vertexCount = m_LastVertices.Length;
             int startIndex = m_Vertices.Count;
@@ -72,7 +72,7 @@ namespace NorvoLor.LAM
                 {
                     var tangent = Vector4.zero;
                     var prevTangent = m_LastTangents[i];
-                    tangent = invTransformT.MultiplyVector(new Vector3(prevTangent.x, prevTangent.y, prevTangent.z)).normalized;
+                    tangent = transform.MultiplyVector(new Vector3(prevTangent.x, prevTangent.y, prevTangent.z)).normalized;
                     tangent.w = prevTangent.w;
                     m_Tangents.Add(tangent);
                 }
