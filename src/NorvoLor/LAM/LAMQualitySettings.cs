@@ -31,7 +31,7 @@ namespace NorvoLor.LAM
 
         /// <summary>
         /// Static, so RefreshGrassSettings can reach it without an instance; it is refilled on each
-        /// SetLevel.
+        /// SetLevel that changes the grass settings.
         /// </summary>
         private static readonly List<Material> m_GrassFadingMaterials = new List<Material>();
         private bool m_GuiVisible = true;
