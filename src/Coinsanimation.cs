@@ -29,10 +29,7 @@ public class Coinsanimation : MonoBehaviour {
 		if (coinscollection == true) {
 			animobject.SetActive (true);
 			coinssounds.Play ();
-			float xmove = coinsicon.transform.position.x;
-			float ymove = coinsicon.transform.position.y;
-			float zmove = coinsicon.transform.position.z;
-			iTween.MoveTo(animobject, iTween.Hash("x", xmove, "y", ymove, "z", zmove  ,"time",0.6f));
+			iTween.MoveTo(animobject, iTween.Hash("x", coinsicon.transform.position.x, "y", coinsicon.transform.position.y, "z", coinsicon.transform.position.z, "time",0.6f));
 			// Coins are counted here, not in coinstrigger, so the count rises once per flag raise.
 			PlayerPrefs.SetInt ("lvlcoins", PlayerPrefs.GetInt ("lvlcoins") + 1);
 			coinscollection = false;
@@ -47,10 +44,7 @@ public class Coinsanimation : MonoBehaviour {
 		while (Mathf.Abs (coinsicon.transform.position.x - animobject.transform.position.x) > 30f || Mathf.Abs (coinsicon.transform.position.y - animobject.transform.position.y) > 30f)
 			yield return null;
 		yield return new WaitForSeconds (0.2f);
-		float xmove1 = orignalpos.x;
-		float ymove1 = orignalpos.y;
-		float zmove1 = orignalpos.z;
-		iTween.MoveTo(animobject, iTween.Hash("x", xmove1, "y", ymove1, "z", zmove1,"time",0.1f));
+		iTween.MoveTo(animobject, iTween.Hash("x", orignalpos.x, "y", orignalpos.y, "z", orignalpos.z, "time",0.1f));
 		if (animobject.transform.position.x - orignalpos.x <= 30f || animobject.transform.position.x - orignalpos.x >= -30) {
 			if (animobject.transform.position.y - orignalpos.y <= 30f || animobject.transform.position.y - orignalpos.y >= -30) {
 				// Hidden for 0.1 s, then re-enabled before deactivating, so the image is visible

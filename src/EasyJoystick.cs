@@ -87,7 +87,7 @@ public class MovingJoystick  {
 	public EasyJoystick		joystick;
 	
 	/// <summary>
-	/// Axis2s the angle.
+	/// The joystick axis as an angle.
 	/// </summary>
 	/// <returns>The angle.</returns>
 	/// <param name="inDegree">If set to <c>true</c> in degree.</param>

@@ -63,8 +63,6 @@ public class GameController : MonoBehaviour
 
     public static GameController _instance;
 
-    int cont;
-
     void Start()
 	{
         
@@ -220,8 +218,8 @@ public class GameController : MonoBehaviour
         
 	}
 	public void WaterAbc(){
-        LevelManager1 Dl1 = FindObjectOfType<LevelManager1>();
-        Dl1.waterOn();
+        LevelManager1 levelManager = FindObjectOfType<LevelManager1>();
+        levelManager.waterOn();
     }
     public void LM1()
     {
@@ -331,7 +329,7 @@ public class GameController : MonoBehaviour
     /// </summary>
     public void Help()
     {
-        Helptxt.text = Objectivelevels[LevelNo].ToString();
+        Helptxt.text = Objectivelevels[LevelNo];
         Panels [5].SetActive (true);
         for (int i=0;i<=Controls.Length-1;  i++)
         {
@@ -412,15 +410,12 @@ public class GameController : MonoBehaviour
         Time.timeScale = 0f;
 		Panels [1].SetActive (true);
 		Panels [0].SetActive (false);
-		int cont;
 		// The reward scales with level, for example a roll of 200 on LevelSelected 2 gives 200 × 3
 		// = 600 coins. Random.Range with ints excludes 300.
-		cont = (Random.Range (100, 300)*(PlayerPrefs.GetInt ("LevelSelected", 0) + 1));
-		PlayerPrefs.SetInt ("coins", PlayerPrefs.GetInt ("coins") + cont);
-		int tot;
-		tot = PlayerPrefs.GetInt ("coins");
-		Cashtext [0].text = cont.ToString ();
-		Cashtext [1].text = tot.ToString ();
+		int reward = (Random.Range (100, 300)*(PlayerPrefs.GetInt ("LevelSelected", 0) + 1));
+		PlayerPrefs.SetInt ("coins", PlayerPrefs.GetInt ("coins") + reward);
+		Cashtext [0].text = reward.ToString ();
+		Cashtext [1].text = PlayerPrefs.GetInt ("coins").ToString ();
 
         // A level is unlocked only when the player clears the newest one, so replaying older
         // levels never advances progress.

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 public class Gizmopathscript : MonoBehaviour { 
 
     public Color raycolor = Color.blue;  
-    Transform theArray;
+    Transform pathRoot;
     public List<Transform> path_objs = new List<Transform>();
 
     void OnDrawGizmos()
@@ -16,9 +16,9 @@ public class Gizmopathscript : MonoBehaviour {
         Gizmos.color = raycolor;
         // This returns this object's own Transform. Iterating it gives the direct children only,
         // so the self check below never skips anything.
-        theArray = GetComponentInChildren<Transform>();
+        pathRoot = GetComponentInChildren<Transform>();
         path_objs.Clear();
-        foreach (Transform path_obj in theArray)
+        foreach (Transform path_obj in pathRoot)
         { 
             if (path_obj != this.transform)
             {

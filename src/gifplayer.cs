@@ -3,18 +3,14 @@ using UnityEngine.UI;
 
 public class gifplayer : MonoBehaviour {
 
-	GameObject Imagebc;
 	public Sprite[] frames;
 	private float framesPerSecond = 5.0f;
 	
 	void Update () {
 
-		Imagebc = this.gameObject;
-
-
 		// Example: Time.time 2.3 s with 4 frames gives 11.5 % 4 = 3.5, so frame 3. Frames must
 		// hold at least one sprite.
 		int index = (int)((Time.time * framesPerSecond) % frames.Length);
-		Imagebc.GetComponent<Image>().overrideSprite = frames[index];
+		GetComponent<Image>().overrideSprite = frames[index];
 	}
 }
