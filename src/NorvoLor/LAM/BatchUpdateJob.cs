@@ -29,7 +29,7 @@ namespace NorvoLor.LAM
 		private Rect m_PatchRect;
 		private Matrix4x4 m_RotOffset;
 		private GameObject m_PatchRootObject;
-		Constants.PatchType patchType;
+		private Constants.PatchType m_PatchType;
 
 		public BatchUpdateJob(LAMBatchedFoliage foliage) {
 			m_Foliage = foliage;
@@ -45,7 +45,7 @@ namespace NorvoLor.LAM
 		public void Start(int patchIndex, long mask, Constants.PatchType type = Constants.PatchType.DynamicPatch) {
 			m_PatchIndex = patchIndex;
 			m_Mask = mask;
-			patchType = type;
+			m_PatchType = type;
 			m_TypeIndex = 0;
 			m_Complete = false;
 			m_TypeInProgress = false;
@@ -79,7 +79,7 @@ namespace NorvoLor.LAM
 				// types have distinct bits.
 				while (m_TypeIndex < m_Foliage.Types.Length &&
 				       ((m_Mask & (1L << m_TypeIndex)) == 0 ||
-				        patchType != Constants.PatchType.All && m_Foliage.Types[m_TypeIndex].PatchType != patchType))
+				        m_PatchType != Constants.PatchType.All && m_Foliage.Types[m_TypeIndex].PatchType != m_PatchType))
 				                                        { m_TypeIndex++; }
 				if (m_TypeIndex >= m_Foliage.Types.Length) { 
 					m_Complete = true;
@@ -174,9 +174,8 @@ namespace NorvoLor.LAM
 				// deactivate or create (or load) new patch
 				m_PatchRootObject = m_Foliage.ResetPatchObject(m_PatchIndex, m_TypeIndex); 
 				// move PatchObject to correct coordinates (patchRoot centered in the global mesh center)
-				Vector3 tmpOffset = m_Foliage.UvToTerrain(m_PatchRect.center);
 				// The root sits at the patch center; instance positions are stored relative to it.
-				m_PatchRootObject.transform.localPosition = tmpOffset;
+				m_PatchRootObject.transform.localPosition = m_Foliage.UvToTerrain(m_PatchRect.center);
 				// prepare mesh builder
 				m_RotOffset = Matrix4x4.TRS(type.AdditionalOffset, Quaternion.Euler(type.AdditionalRotation), Vector3.one);
 				if (type.Mesh) {
@@ -250,7 +249,7 @@ namespace NorvoLor.LAM
 					Vector3 position = pinWorld - offset;
                     // RotateToNormal blends from upright (0) to aligned with the terrain normal
                     // (1).
-                    UnityEngine.Quaternion rotation = Quaternion.Lerp(Quaternion.identity, Quaternion.FromToRotation(Vector3.up, normal), type.RotateToNormal);
+                    Quaternion rotation = Quaternion.Lerp(Quaternion.identity, Quaternion.FromToRotation(Vector3.up, normal), type.RotateToNormal);
                     //Rotation around normal
                     if (type.RandomRotation)
 						rotation *= Quaternion.Euler(0, rotationNoise.GetValue(m_XCell, m_YCell)*180, 0);
@@ -308,11 +307,11 @@ namespace NorvoLor.LAM
 					m_PatchRootObject.hideFlags |= HideFlags.HideInHierarchy | HideFlags.NotEditable;
 				}
 				if(type.PatchType == Constants.PatchType.GrassPatch && m_PatchRootObject != null) {
-					// make it use PatchBatchCulling
+					// make it use PatchCulling
 					var newChunk = m_PatchRootObject.AddComponent<PatchCulling>();
 					// detailpatches for culling
 					newChunk.DetailPatches = m_PatchBuilder.CreatePatch();
-					// add to ViewHolder.PatchesHolder for generation
+					// register it with the foliage holder's PatchesHolder for culling
 					var foliageHolder =  m_PatchRootObject.transform.parent.gameObject.GetComponent<LAMBatchedFoliage_FoliageHolder>();
 
 					foliageHolder.PatchesHolder.AddLAMPatch(newChunk);
@@ -332,8 +331,8 @@ namespace NorvoLor.LAM
 		}
 
 		private GameObject InstantiatePrefab(Vector3 pos, Quaternion rotation, Vector3 scale) {
-			var LAMFoliageType = m_Foliage.Types[m_TypeIndex];
-			var inst = UnityEngine.Object.Instantiate<GameObject>(LAMFoliageType.InstancePrefab, pos, rotation);
+			var type = m_Foliage.Types[m_TypeIndex];
+			var inst = UnityEngine.Object.Instantiate<GameObject>(type.InstancePrefab, pos, rotation);
 			inst.transform.localScale = scale;
 			return inst;
 		}

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Math = System.Math;
 using System.Linq;
-using NorvoLor.LAM;
 using NorvoLor.LAM.Constants;
 using UnityEngine.Serialization;
 
@@ -205,7 +204,7 @@ namespace NorvoLor.LAM
 
 		#region Private Properties
 
-		private LAMDetailsAutoPainter dap;
+		private LAMDetailsAutoPainter m_AutoPainter;
 
 		private Terrain m_Terrain;
 
@@ -360,7 +359,7 @@ namespace NorvoLor.LAM
 				return;
 			}
 
-			dap = GetComponent<LAMDetailsAutoPainter>();
+			m_AutoPainter = GetComponent<LAMDetailsAutoPainter>();
 
 			MaxDetailResolution = m_Terrain.terrainData.detailResolution;
 			TerrainHeigth = m_Terrain.terrainData.size.z;
@@ -544,9 +543,7 @@ namespace NorvoLor.LAM
 					m_Updater.Start(patchIndex, typeMask, patchType);
 					while (!m_Updater.JobComplete)
 					{
-                        float maxMs = RuntimeFrameBudget;
-
-                        float timeLimit = m_Updater.Update(maxMs);
+                        m_Updater.Update(RuntimeFrameBudget);
 
 						// Yields progress from 0 toward 1 once per budget slice.
 						yield return (float)((x - xs) * (ye - ys) + (y - ys)) / n;
@@ -911,7 +908,7 @@ namespace NorvoLor.LAM
 			{
 				RecreatePatchesValidity(true);
 			}
-			var patchValidty = m_PatchesValidity[x, y];
+			var patchValidity = m_PatchesValidity[x, y];
 			bool destroyed = false;
 
 			for (int i = 0; i < Types.Length; i++)
@@ -921,7 +918,7 @@ namespace NorvoLor.LAM
 					continue;
 				// A type still flagged for rebuild was never built in this cell, so there is
 				// nothing to destroy.
-				if (((patchValidty >> i) & 1L) != 0)
+				if (((patchValidity >> i) & 1L) != 0)
 				{
 					continue;
 				}
@@ -1004,7 +1001,7 @@ namespace NorvoLor.LAM
 			string name = Types[index].Name;
 			if (string.IsNullOrEmpty(name))
 			{
-				var asset = Types[index].PatchPrefab ? (UnityEngine.Object)Types[index].PatchPrefab : (UnityEngine.Object)Types[index].InstancePrefab;
+				var asset = Types[index].PatchPrefab ? (UnityEngine.Object)Types[index].PatchPrefab : Types[index].InstancePrefab;
 				name = asset ? asset.name : "Type";
 			}
 			return name + "(#" + index + ")";

@@ -22,7 +22,7 @@ public class LAMCopyTerrainMaterialProps : MonoBehaviour {
         matProps.SetTexture("_LAM_ColoringLayer", lamTerrain.ColorPaintTexture ? lamTerrain.ColorPaintTexture : LAMTerrainTool.GetGrayTexture());
         matProps.SetVector("_LAM_TerrainWorldPosition", terrain.transform.position);
         matProps.SetVector("_LAM_TerrainSize", terrain.terrainData.size);
-        GetComponent<Renderer>().SetPropertyBlock(matProps);
+        meshRenderer.SetPropertyBlock(matProps);
     }
 }
 }

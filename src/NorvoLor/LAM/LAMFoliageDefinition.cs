@@ -38,7 +38,7 @@ public class LAMFoliageDefinition : ScriptableObject
     [Range(0f, 1f)]
     public float RotateToNormal = 1f;
     /// <summary>
-    /// No comment in the file explains this flag.
+    /// Whether each instance is turned by a random angle about its up axis.
     /// </summary>
     public bool RandomRotation;
 
@@ -70,7 +70,8 @@ public class LAMFoliageDefinition : ScriptableObject
     [HideInInspector]
     public PatchType PatchType;
     /// <summary>
-    /// Its meaning is not shown in this file.
+    /// Whether the type's patches are cleared for a rebuild when the quality level changes the
+    /// grass density.
     /// </summary>
     [HideInInspector]
     public bool UpdateAtRuntime;

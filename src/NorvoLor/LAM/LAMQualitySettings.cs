@@ -160,8 +160,8 @@ namespace NorvoLor.LAM
         {
             // Nothing is done when density, shadows and draw distance all equal the current
             // level's values, unless force is set.
-            var density = levelData.GrassDensityMultiplier != Levels[CurrentLevel].GrassDensityMultiplier || force;
-            if (!density
+            var densityChanged = levelData.GrassDensityMultiplier != Levels[CurrentLevel].GrassDensityMultiplier || force;
+            if (!densityChanged
                 && levelData.DisableGrassShadows == Levels[CurrentLevel].DisableGrassShadows
                 && levelData.GrassDrawDistance == Levels[CurrentLevel].GrassDrawDistance)
                 return;
@@ -184,33 +184,33 @@ namespace NorvoLor.LAM
                     m_GrassFadingMaterials.Add(mat);
                 }
 
-                var targetMode1 = renderer.shadowCastingMode;
-                // targetMode2 is the desired mode. targetMode1 approximates the mode patches
+                var currentMode = renderer.shadowCastingMode;
+                // targetMode is the desired mode. currentMode approximates the mode patches
                 // currently use, so the patches are only touched on a real change.
-                var targetMode2 = levelData.DisableGrassShadows ? ShadowCastingMode.Off : targetMode1;
+                var targetMode = levelData.DisableGrassShadows ? ShadowCastingMode.Off : currentMode;
 
                 // current target is disabled, we need to restore the prefab to be re-used
                 if (Levels[CurrentLevel].DisableGrassShadows)
-                    targetMode1 = ShadowCastingMode.Off;
+                    currentMode = ShadowCastingMode.Off;
 
                 type.ForceDisableShadows = levelData.DisableGrassShadows;
                 type.DensityAdjustment = levelData.GrassDensityMultiplier;
 
                 // density updated - mark for rebuild
-                if (density || force)
+                if (densityChanged || force)
                 {
                     if (type.UpdateAtRuntime)
                         foliage.ClearType(i);
                 }
 
                 // shadow setting changed
-                if (targetMode2 != targetMode1 || force)
+                if (targetMode != currentMode || force)
                 {
                     if (type.PatchesHolder)
                     {
                         foreach (var patch in type.PatchesHolder.LAMPatches)
                             if (patch)
-                                patch.ShadowCastingMode(targetMode2);
+                                patch.ShadowCastingMode(targetMode);
                     }
                 }
 

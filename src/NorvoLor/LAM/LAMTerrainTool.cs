@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using Serialization = UnityEngine.Serialization.FormerlySerializedAsAttribute;
+using UnityEngine.Serialization;
 
 namespace NorvoLor.LAM
 {
@@ -81,9 +81,9 @@ namespace NorvoLor.LAM
             [Range(0f, 1)]
             public float Roughness = 1f;
 
-            [Serialization("NoiseAmount")]
+            [FormerlySerializedAs("NoiseAmount")]
             public float OverlayStrength;
-            [Serialization("NoiseScale")]
+            [FormerlySerializedAs("NoiseScale")]
             public float OverlayScale = 1;
 
             public float Scale = 15;
@@ -121,7 +121,7 @@ namespace NorvoLor.LAM
         /// <summary>
         /// Цветовое наложение LAM, доступно в панели LAM > Edit: Global > Noise
         /// </summary>
-        [Serialization("Noise")]
+        [FormerlySerializedAs("Noise")]
         public Texture2D ColorOverlay;
         /// <summary>
         /// Наложение LAM, доступно в панели LAM > Edit: Global > P.Paint
@@ -135,7 +135,7 @@ namespace NorvoLor.LAM
         /// <summary>
         /// Множитель ObservationScale LAM, доступно в панели LAM > Edit: Global > ObservationScale
         /// </summary>
-        [Serialization("NoiseScaleMultiplier")]
+        [FormerlySerializedAs("NoiseScaleMultiplier")]
         public float OverlayScaleMultiplier = 1;
         /// <summary>
         /// Хранит данные UV mapping для displacement,  доступно в панели LAM > Edit: Global > UV mapping

@@ -31,10 +31,11 @@ namespace NorvoLor.LAM
             m_Trees.AddRange(td.treeInstances
                 .Where(ti => ti.prototypeIndex != detailIndex || !uv.Contains(new Vector2(ti.position.x, ti.position.z)) || data[(int)((ti.position.z - uv.yMin) / uv.height * data.GetLength(0)), (int)((ti.position.x - uv.xMin) / uv.width * data.GetLength(1))] < 0));
 
-            // Different seed offsets give scale, height and color their own independent noise.
-            var random1 = new LatticeNoise(seed + 564);
-            var random2 = new LatticeNoise(seed + 26345);
-            var random3 = new LatticeNoise(seed - 4357);
+            // Different seed offsets give scale and rotation, height and color their own independent
+            // noise.
+            var scaleRotationNoise = new LatticeNoise(seed + 564);
+            var heightNoise = new LatticeNoise(seed + 26345);
+            var colorNoise = new LatticeNoise(seed - 4357);
 
             for (int y = 0; y < data.GetLength(0); ++y)
             {
@@ -42,22 +43,22 @@ namespace NorvoLor.LAM
                 {
                     if (data[y, x] > 0)
                     {
-                        var pos = new Vector2(uv.x + (float)x / (float)td.detailWidth, uv.y + (float)y / (float)td.detailHeight); //UV
+                        var pos = new Vector2(uv.x + (float)x / td.detailWidth, uv.y + (float)y / td.detailHeight); //UV
 
                         // Noise coordinates are (xStart + x, yStart + y) here and on the next
                         // lines, so the same cell always gets the same variation when repainted.
-                        var scale = ScaleVariation.Get(random1.GetValue01(xStart + x, yStart + y));
-                        var heightScale = HeightVariation.Get(random2.GetValue01(xStart + x, yStart + y));
-                        var color = ColorVariation.Evaluate(random3.GetValue01(xStart + x, yStart + y));
+                        var scale = ScaleVariation.Get(scaleRotationNoise.GetValue01(xStart + x, yStart + y));
+                        var heightScale = HeightVariation.Get(heightNoise.GetValue01(xStart + x, yStart + y));
+                        var color = ColorVariation.Evaluate(colorNoise.GetValue01(xStart + x, yStart + y));
 
                         var instance = new TreeInstance
                         {
-                            color = new Color32((byte)(255f * color.r), (byte)(255f * color.g), (byte)(255f * color.b), (byte)255),
-                            lightmapColor = new Color32((byte)255, (byte)255, (byte)255, (byte)255),
+                            color = new Color32((byte)(255f * color.r), (byte)(255f * color.g), (byte)(255f * color.b), 255),
+                            lightmapColor = new Color32(255, 255, 255, 255),
                             heightScale = scale * heightScale,
                             position = new Vector3(pos.x, td.GetInterpolatedHeight(pos.x, pos.y) / td.size.y, pos.y), //pos normalized
                             prototypeIndex = detailIndex,
-                            rotation = random1.GetValue(xStart + x, yStart + y) * 2 * Mathf.PI,
+                            rotation = scaleRotationNoise.GetValue(xStart + x, yStart + y) * 2 * Mathf.PI,
                             widthScale = scale,
                         };
 
