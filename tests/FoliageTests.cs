@@ -10,7 +10,7 @@ using Xunit;
 using static UnityEngine.Rendering.ShadowCastingMode;
 
 /// <summary>
-/// The LAM plugin's foliage jobs (L1-L6) on the example's terrain: 8 x 8 patches of 12.5 units,
+/// The LAM plugin's foliage on the example's terrain: 8 x 8 patches of 12.5 units,
 /// 8 x 8 detail cells each, patch index x * 8 + y; type 0 grass, type 1 bushes; camera over patch (0, 0).
 /// </summary>
 public class FoliageTests : EngineTest
@@ -66,7 +66,6 @@ public class FoliageTests : EngineTest
         Assert.All(Grass(f, patch), r => Assert.Equal((shown, shadows), (r.enabled, r.shadowCastingMode)));
     }
 
-    // L1
     [Fact]
     public void FoliageIsBuiltAroundTheCameraAndDroppedBehindIt()
     {
@@ -130,7 +129,6 @@ public class FoliageTests : EngineTest
         Assert.Equal(2, Built(f, 0).Length);
     }
 
-    // L2
     [Fact]
     public void UpdateTypesSyncRebuildsTheMaskedTypesInTheRect()
     {
@@ -242,7 +240,6 @@ public class FoliageTests : EngineTest
         Assert.Equal(Cells(5, 7, 5, 7), Built(f, 0));
     }
 
-    // L4
     [Fact]
     public void PatchesHoldOneMergedMeshOrOneRendererPerGrassInstance()
     {
@@ -407,7 +404,6 @@ public class FoliageTests : EngineTest
         Assert.Equal(9, Registered(f).Count);
     }
 
-    // L6
     [Fact]
     public void GrassIsCulledByItsDistanceBand()
     {

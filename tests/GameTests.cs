@@ -2,7 +2,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The level flow of GameController and LevelManager1 in the example's level scene (jobs G1-G11).</summary>
+/// <summary>The level flow of GameController and LevelManager1 in the example's level scene.</summary>
 public class GameTests : EngineTest
 {
     static GameController StartLevel(int level)

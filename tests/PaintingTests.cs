@@ -7,7 +7,7 @@ using Xunit;
 using Kind = NorvoLor.LAM.LAMMultiPaintLayer.LayerType;
 using Layer = NorvoLor.LAM.LAMDetailsAutoPainter.LayerDefinition;
 
-/// <summary>The plugin's auto painter on the editor's terrain, and its layer names (jobs L7, L8).</summary>
+/// <summary>The plugin's auto painter on the editor's terrain, and its layer names.</summary>
 public class PaintingTests : EngineTest
 {
     const int N = TerrainScene.DetailResolution;

@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>The game's other scripts: title screen, pickups, creatures, spinning and animated images, path gizmos, patch culling, singleton and joystick (jobs G12-G18).</summary>
+/// <summary>The game's other scripts: title screen, pickups, creatures, spinning and animated images, path gizmos, patch culling, singleton and joystick.</summary>
 public class SceneScriptTests : EngineTest
 {
     static void AssertNear(Vector3 expected, Vector3 actual, float tolerance = 0.01f)

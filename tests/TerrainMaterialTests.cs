@@ -5,7 +5,7 @@ using UnityEngine.Rendering;
 using Xunit;
 using Shading = NorvoLor.LAM.LAMTerrainTool.ShaderType;
 
-/// <summary>The terrain material and its props on meshes, quality levels, wind and layer cull distances (jobs L9-L12).</summary>
+/// <summary>The terrain material and its props on meshes, quality levels, wind and layer cull distances.</summary>
 public class TerrainMaterialTests : EngineTest
 {
     static Texture2D Tex(string name) { return new Texture2D(1, 1) { name = name }; }
